@@ -219,7 +219,7 @@ namespace L2Update
             // containment test.
             string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, rel.Replace('/', '\\')));
             // A trailing separator stops "C:\\Game2" from matching root "C:\\Game".
-            string r = root.TrimEnd('\\') + "\\";
+            string r = root.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             return full.StartsWith(r, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
     }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -82,6 +84,46 @@ namespace L2Update
                     _tb.SetProgressValue(_hwnd, (ulong)(Math.Max(0, Math.Min(1, value)) * 1000), 1000);
             }
             catch { /* taskbar gone */ }
+        }
+    }
+}
+
+namespace L2Update
+{
+    /// <summary>The shell's TaskbarList coclass; it implements ITaskbarList3.</summary>
+    [ComImport, Guid("56FDF344-FD6D-11d0-958A-006097C9A090")]
+    internal class TaskbarListCom { }
+
+    /// <summary>The display's modes as "WxH", for the resolution stepper.</summary>
+    internal static class DisplayModes
+    {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct DEVMODE
+        {
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmDeviceName;
+            public short dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
+            public int dmFields, dmPositionX, dmPositionY, dmDisplayOrientation, dmDisplayFixedOutput;
+            public short dmColor, dmDuplex, dmYResolution, dmTTOption, dmCollate;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmFormName;
+            public short dmLogPixels;
+            public int dmBitsPerPel, dmPelsWidth, dmPelsHeight, dmDisplayFlags, dmDisplayFrequency;
+            public int dmICMMethod, dmICMIntent, dmMediaType, dmDitherType, dmReserved1, dmReserved2, dmPanningWidth, dmPanningHeight;
+        }
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool EnumDisplaySettings(string device, int mode, ref DEVMODE dm);
+
+        public static List<string> List()
+        {
+            var seen = new HashSet<long>();
+            var dm = new DEVMODE();
+            dm.dmSize = (short)Marshal.SizeOf(typeof(DEVMODE));
+            // Each size is listed once, whatever its colour depths and refresh rates; modes
+            // below 800x600 are too small for the game.
+            for (int i = 0; EnumDisplaySettings(null, i, ref dm); i++)
+                if (dm.dmPelsWidth >= 800 && dm.dmPelsHeight >= 600)
+                    seen.Add((long)dm.dmPelsWidth << 32 | (uint)dm.dmPelsHeight);
+            return seen.OrderBy(m => m).Select(m => (m >> 32) + "x" + (m & 0xFFFFFFFF)).ToList();
         }
     }
 }
