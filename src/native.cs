@@ -86,10 +86,7 @@ namespace L2Update
             catch { /* taskbar gone */ }
         }
     }
-}
 
-namespace L2Update
-{
     /// <summary>The shell's TaskbarList coclass; it implements ITaskbarList3.</summary>
     [ComImport, Guid("56FDF344-FD6D-11d0-958A-006097C9A090")]
     internal class TaskbarListCom { }
@@ -118,11 +115,9 @@ namespace L2Update
             var seen = new HashSet<long>();
             var dm = new DEVMODE();
             dm.dmSize = (short)Marshal.SizeOf(typeof(DEVMODE));
-            // Each size is listed once, whatever its colour depths and refresh rates; modes
-            // below 800x600 are too small for the game.
+            // Each size is listed once, whatever its colour depths and refresh rates.
             for (int i = 0; EnumDisplaySettings(null, i, ref dm); i++)
-                if (dm.dmPelsWidth >= 800 && dm.dmPelsHeight >= 600)
-                    seen.Add((long)dm.dmPelsWidth << 32 | (uint)dm.dmPelsHeight);
+                seen.Add((long)dm.dmPelsWidth << 32 | (uint)dm.dmPelsHeight);
             return seen.OrderBy(m => m).Select(m => (m >> 32) + "x" + (m & 0xFFFFFFFF)).ToList();
         }
     }

@@ -379,8 +379,7 @@ namespace CyneTro.Tests
             Program.TestRestartWith = "9.9.9.9";
             using (var w = new Window(dir))
             {
-                Assert.True(Env.WaitFor(() => File.Exists(Path.Combine(dir, "l2.args.log")), 20000));
-                Assert.Contains("|--rolledback", File.ReadAllText(Path.Combine(dir, "l2.args.log")));
+                Assert.True(Env.WaitFor(() => Env.Read(Path.Combine(dir, "l2.args.log")).Contains("|--rolledback"), 20000));
                 Assert.True(File.Exists(Path.Combine(dir, "CyneTro.exe.bad")));
                 Assert.Equal("9.9.9.9", w.Settings.SkipUpdaterVersion);
                 Assert.True(Env.WaitFor(() => w.Form.IsDisposed || !w.Form.Visible, 10000));
