@@ -22,20 +22,27 @@ namespace CyneTro.Tests
         public void StartupCheckOffersTheGameAndTheUpdateMakesItReady()
         {
             using (var site = new Site())
-            using (var w = new Window(site.GameFolder()))
             {
-                Assert.True(w.Idle());
-                Assert.Equal(L.T("St_NotInstalled"), w.Status);
-                Assert.Equal(L.T("Btn_Download"), w.Primary.Label());
-                w.Click(w.Primary);
-                Assert.Equal(UiState.Busy, w.Ui);
-                Assert.True(w.Idle());
-                Assert.Equal(UiState.Ready, w.Ui);
-                Assert.Equal(L.T("St_Updated"), w.Status);
-                Assert.True(File.Exists(Path.Combine(w.Root, "system", "l2.exe")));
-                // The reels land on 7-7-7 for a game that is ready.
-                Assert.All(w.Get<double[]>("_reelGoal"), g => Assert.Equal(7, (int)Math.Round(g) % 10));
-                Assert.Equal(L.T("Btn_Play"), w.Primary.Label());
+                string lnk = Install.DesktopShortcut();
+                if (File.Exists(lnk)) File.Delete(lnk);
+                using (var w = new Window(site.GameFolder(null, "ShortcutDone=0\n")))
+                {
+                    // The first start puts a shortcut on the desktop, once.
+                    Assert.True(Install.ShortcutPointsTo(lnk, Path.Combine(w.Root, "CyneTro.exe")));
+                    Assert.True(Settings.Load(Path.Combine(w.Root, "updater.ini")).ShortcutDone);
+                    Assert.True(w.Idle());
+                    Assert.Equal(L.T("St_NotInstalled"), w.Status);
+                    Assert.Equal(L.T("Btn_Download"), w.Primary.Label());
+                    w.Click(w.Primary);
+                    Assert.Equal(UiState.Busy, w.Ui);
+                    Assert.True(w.Idle());
+                    Assert.Equal(UiState.Ready, w.Ui);
+                    Assert.Equal(L.T("St_Updated"), w.Status);
+                    Assert.True(File.Exists(Path.Combine(w.Root, "system", "l2.exe")));
+                    // The reels land on 7-7-7 for a game that is ready.
+                    Assert.All(w.Get<double[]>("_reelGoal"), g => Assert.Equal(7, (int)Math.Round(g) % 10));
+                    Assert.Equal(L.T("Btn_Play"), w.Primary.Label());
+                }
             }
         }
 
@@ -91,7 +98,8 @@ namespace CyneTro.Tests
                 Assert.StartsWith("E-", reference);
                 w.Form.Refresh();
                 Assert.True(w.Get<Btn>("_chip").Visible);
-                Assert.Equal(L.F("Chip_Ref", reference), w.Get<Btn>("_chip").Label());
+                w.Click(w.Get<Btn>("_chip"));
+                Assert.Equal(L.F("Toast_Ref", reference), w.Toast);
             }
         }
 
@@ -218,6 +226,7 @@ namespace CyneTro.Tests
                 Assert.True(w.Get<bool>("_settingsOpen"));
                 var steps = w.Get<List<Btn>>("_setBtns").Where(b => b.Kind == BtnKind.Step).ToList();
                 w.Click(steps[0]);                                  // windowed -> fullscreen
+                w.Click(steps[5]);                                  // FPS limit 60 -> 90
                 w.Click(w.Get<List<Btn>>("_setBtns").Single(b => b.Kind == BtnKind.ModRow && ((SetRef)b.Tag).Name == "borderless"));
                 w.Click("Inst_Desktop");
                 w.Click("Set_Save");
@@ -227,6 +236,7 @@ namespace CyneTro.Tests
                 // A mod change is applied by a run.
                 Assert.True(w.Idle());
                 Assert.True(File.Exists(Path.Combine(w.Root, "system", "Borderless.ini")));
+                Assert.Equal("90", IniFile.Get(Path.Combine(w.Root, "system", "SmartGuard.ini"), "Plugins.MultiWin", "MaxFps"));
                 Assert.True(w.Settings.ModEnabled("borderless"));
             }
         }
