@@ -4,7 +4,7 @@
 # Usage: bash start.sh [GAME_FOLDER] [extra launcher arguments]; DISPLAY must be set.
 set -euo pipefail
 cd "$(dirname "$0")"
-[ -x build/app/CyneTro.exe ] || [ -f build/app/CyneTro.exe ] || bash build.sh
+[ -f build/app/CyneTro.exe ] || bash build.sh
 source env.sh
 port=8470
 game="${1:-$B/game-folder}"; shift || true
