@@ -294,8 +294,8 @@ namespace L2Update
             // Every path comparison in this class goes through here: full path, no trailing
             // backslash, lower-cased, so "C:\Games\X\" and "c:\games\x" match. If GetFullPath
             // throws, the raw text is trimmed and lower-cased instead.
-            try { return Path.GetFullPath(p).TrimEnd('\\').ToLowerInvariant(); }
-            catch { return (p ?? "").TrimEnd('\\').ToLowerInvariant(); }
+            try { return Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant(); }
+            catch { return (p ?? "").TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant(); }
         }
 
         private static bool Inside(string dir, string parent)
@@ -305,7 +305,7 @@ namespace L2Update
             // Checks for the parent itself or "parent\" as a prefix, so "C:\Temp2" is not treated
             // as inside "C:\Temp". The dir argument must already be normalized, because only the
             // parent is normalized here.
-            return dir == p || dir.StartsWith(p + "\\", StringComparison.Ordinal);
+            return dir == p || dir.StartsWith(p + Path.DirectorySeparatorChar, StringComparison.Ordinal);
         }
 
         /// <summary>Папка "Загрузки" пользователя (по GUID Known Folder, а не по английскому имени).</summary>

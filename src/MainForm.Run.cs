@@ -33,7 +33,6 @@ namespace L2Update
                 _mods = DemoMods();
             }
             if (Program.RolledBack) ShowToast(L.T("Toast_Rollback"));
-            Install.Remember(_root);
             if (!_settings.ShortcutDone) CreateDesktopShortcutOnce();
             if (Program.TestRestartWith != null)
             {
@@ -125,6 +124,9 @@ namespace L2Update
                 case Outcome.UpToDate:
                 case Outcome.Updated:
                     _ui = UiState.Ready;
+                    // Only a folder known to hold the game is remembered, so the no-game search
+                    // started elsewhere later finds this client.
+                    if (!Demo) Install.Remember(_root);
                     if (Maint) SetStatus("St_Maintenance", "Det_Maintenance");
                     else SetStatus(e.Result == Outcome.UpToDate ? "St_UpToDate" : "St_Updated", "Det_Ready");
                     _maintNext = DateTime.UtcNow.AddSeconds(MaintPollSeconds);

@@ -323,6 +323,10 @@ namespace CyneTro.Tests
         {
             using (var site = new Site())
             {
+                // A client whose window run found it up to date is the one offered elsewhere.
+                string client = site.Installed();
+                using (var w = new Window(client)) Assert.True(w.Idle() && w.Ui == UiState.Ready);
+                File.Delete(Install.DesktopShortcut());
                 string dir = site.GameFolder();
                 File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a game");
                 string target = Env.NewDir("chosen");
@@ -331,8 +335,11 @@ namespace CyneTro.Tests
                     using (var w = new Window(dir))
                     {
                         Assert.True(w.Get<bool>("_noGame"));
+                        Assert.Equal(client, w.Get<string>("_foundClient"));
                         Assert.Equal(L.T("St_NoGame"), w.Status);
                         Assert.Equal(L.T("Btn_PickFolder"), w.Primary.Label());
+                        // An unpacked archive under the temp folder is no place for the game.
+                        Assert.Equal(Install.Place.Temp, Install.Classify(Path.Combine(Path.GetTempPath(), "archive")));
                         w.Call("MoveToFolder", target);
                         Assert.True(w.Form.IsDisposed || !w.Form.Visible);
                     }
