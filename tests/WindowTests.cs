@@ -31,6 +31,8 @@ namespace CyneTro.Tests
                     Assert.True(Install.ShortcutPointsTo(lnk, Path.Combine(w.Root, "CyneTro.exe")));
                     Assert.True(Settings.Load(Path.Combine(w.Root, "updater.ini")).ShortcutDone);
                     Assert.True(w.Idle());
+                    // The short check's reels come to rest within seconds, not crawling on.
+                    Assert.True(Env.WaitFor(() => w.Get<double[]>("_reelVel").All(v => v == 0), 6000));
                     Assert.Equal(L.T("St_NotInstalled"), w.Status);
                     Assert.Equal(L.T("Btn_Download"), w.Primary.Label());
                     w.Click(w.Primary);
@@ -258,6 +260,9 @@ namespace CyneTro.Tests
                 w.Click(w.Get<List<Btn>>("_btns").Single(b => b.Kind == BtnKind.Lang));
                 w.Click(w.Get<List<Btn>>("_popupItems").Single(b => b.Icon == "es"));
                 Assert.Equal("es", L.Code);
+                // The row under the card keeps one gap between its buttons in the new language too.
+                var row = w.Get<List<Btn>>("_btns").Where(b => b.Kind == BtnKind.Row).ToList();
+                Assert.All(row.Skip(1).Select((b, i) => b.R.X - row[i].R.Right), gap => Assert.Equal(8, Math.Round(gap)));
                 Assert.Contains("Language=es", File.ReadAllText(Path.Combine(w.Root, "updater.ini")));
                 Assert.Equal(L.T("Btn_Download"), w.Primary.Label());
             }
