@@ -6,8 +6,10 @@ bash build.sh
 source env.sh
 runner="$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')xunit.runner.console/2.9.3/tools/net472"
 # The tests get a home of their own: the desktop, the shortcuts and the explorer stand-in's log.
-export HOME="$B/home" EXPLORER_LOG="$B/home/explorer.log"
-rm -rf "$B/home" "$B/t" && mkdir -p "$B/home/Desktop" "$B/t"
+# Their temp folder lies beside build/t, so the game folders are not temporary wherever the
+# checkout is (the launcher treats a folder under the temp folder as an unpacked archive).
+export HOME="$B/home" EXPLORER_LOG="$B/home/explorer.log" TMPDIR="$B/tmp"
+rm -rf "$B/home" "$B/t" "$B/tmp" && mkdir -p "$B/home/Desktop" "$B/t" "$B/tmp"
 set +e
 xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner/xunit.console.exe" "$B/tests/CyneTro.Tests.dll" -parallel none -noshadow | tee "$B/tests.log"
 rc=${PIPESTATUS[0]}

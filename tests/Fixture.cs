@@ -27,7 +27,8 @@ namespace CyneTro.Tests
         public static readonly string Game = Path.Combine(Build, "game", "l2.exe");
         public static readonly string Client = Path.Combine(Build, "..", "stubs", "sample-client");
 
-        // Not under /tmp: the launcher treats a temporary folder as an unpacked archive.
+        // Not under the temp folder (test.sh sets it beside this one): the launcher treats a
+        // temporary folder as an unpacked archive.
         public static string NewDir(string name)
         {
             string d = Path.Combine(Build, "t", name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
