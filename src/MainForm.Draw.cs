@@ -95,13 +95,14 @@ namespace L2Update {
             } else if (b.Kind == BtnKind.ModalPrimary) {
                 using (GraphicsPath gp = RoundRect(b.R, 5f)) {
                     Color c1 = hov ? Color.FromArgb(232, 250, 110) : Brand.LimeTop;
+                    Color c2 = dn ? Color.FromArgb(58, 78, 10) : Brand.LimeDark;
                     using (LinearGradientBrush br = new LinearGradientBrush(
                         new RectangleF(b.R.X, b.R.Y - 1f, b.R.Width, b.R.Height + 2f),
-                        c1, dn ? Color.FromArgb(58, 78, 10) : Brand.LimeDark, 90f)) {
-                        // InterpolationColors overrides the two constructor colours, so a press no
-                        // longer changes the bottom colour; only c1 still follows hover.
+                        c1, c2, 90f)) {
+                        // InterpolationColors overrides the two constructor colours, so the blend
+                        // repeats them: c1 follows hover and c2 the press.
                         ColorBlend cb = new ColorBlend();
-                        cb.Colors = new Color[] { c1, Brand.Lime, Brand.LimeDark };
+                        cb.Colors = new Color[] { c1, Brand.Lime, c2 };
                         cb.Positions = new float[] { 0f, 0.55f, 1f };
                         br.InterpolationColors = cb;
                         g.FillPath(br, gp);
@@ -131,10 +132,9 @@ namespace L2Update {
                 g.Clear(Brand.Night);
                 Bitmap art = Assets.Img("bg.jpg");
                 if (art != null) {
-                    // Integer operands divide with truncation, so the cover scale comes out as a
-                    // whole number; a 1920-wide image in a 1000-wide window gives 0 here, and the
-                    // image then draws with zero size.
-                    float scale = Math.Max(W / art.Width, H / art.Height);
+                    // The cover scale is the larger of the two ratios, so the image fills both
+                    // the width and the height of the window.
+                    float scale = Math.Max((float)W / art.Width, (float)H / art.Height);
                     // The image is anchored to the right edge, so any overflow from the cover
                     // scaling is cut off on the left, where the text column sits.
                     g.DrawImage(art, new RectangleF(W - art.Width * scale, 0, art.Width * scale, art.Height * scale));

@@ -198,10 +198,12 @@ namespace L2Update
             if (eng.Result == Outcome.Restart)
             {
                 // Puts "--updated" first exactly once, keeps the rest of the arguments and passes
-                // them to the new exe. Arguments are joined with spaces and no quoting.
+                // them to the new exe. Each one is quoted, so a value with a space stays one
+                // argument; trailing backslashes are doubled so they do not escape the quote.
                 var reargs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(args, a => a != "--updated"));
                 reargs.Insert(0, "--updated");
-                Process.Start(new ProcessStartInfo(exe, string.Join(" ", reargs))
+                Process.Start(new ProcessStartInfo(exe, string.Join(" ", System.Linq.Enumerable.Select(reargs,
+                    a => "\"" + System.Text.RegularExpressions.Regex.Replace(a, @"(\\+)$", "$1$1") + "\"")))
                 {
                     UseShellExecute = false,
                     WorkingDirectory = root

@@ -304,7 +304,8 @@ namespace L2Update
                 Result = _failUnsafe > 0 ? Outcome.Partial : Outcome.UpToDate;
                 if (_failUnsafe > 0) ErrorKey = "Err_Unsafe";
                 CleanupDownloads();
-                ApplyGameSettings(remote);
+                // Like the deletes, game settings are written only while the game is closed.
+                if (!gameRunning) ApplyGameSettings(remote);
                 return;
             }
             long packedTotal = need.Sum(f => f.Packed);
@@ -491,6 +492,8 @@ namespace L2Update
                 Thread.Sleep(30);
             probeCts.Cancel();
             Task.WaitAll(tasks, 2000);
+            // Disposing drops the link's registration on the caller's token.
+            probeCts.Dispose();
             ct.ThrowIfCancellationRequested();
             // Mirrors that were not measured keep speed 0, and failed ones are negative, so both
             // sort after any measured mirror.

@@ -367,6 +367,19 @@ namespace CyneTro.Tests
                 Assert.False(Telemetry.Enabled);
                 Assert.Equal(L.T("St_Available"), w.Status);
                 Assert.Equal(L.T("Btn_UpdateBig"), w.Primary.Label());
+
+                // Background art larger than the window is scaled down to cover it.
+                var cache = (Dictionary<string, System.Drawing.Bitmap>)typeof(Assets)
+                    .GetField("Cache", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+                var art = new System.Drawing.Bitmap(1920, 1080);
+                using (var g = System.Drawing.Graphics.FromImage(art)) g.Clear(System.Drawing.Color.Red);
+                cache["bg.jpg"] = art;
+                try
+                {
+                    using (var bg = (System.Drawing.Bitmap)w.Call("RenderBackground"))
+                        Assert.True(bg.GetPixel(bg.Width - 10, bg.Height / 2).R > 150);
+                }
+                finally { cache.Remove("bg.jpg"); }
             }
         }
 
