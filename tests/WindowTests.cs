@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using L2Update;
 using Xunit;
@@ -369,14 +371,13 @@ namespace CyneTro.Tests
                 Assert.Equal(L.T("Btn_UpdateBig"), w.Primary.Label());
 
                 // Background art larger than the window is scaled down to cover it.
-                var cache = (Dictionary<string, System.Drawing.Bitmap>)typeof(Assets)
-                    .GetField("Cache", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
-                var art = new System.Drawing.Bitmap(1920, 1080);
-                using (var g = System.Drawing.Graphics.FromImage(art)) g.Clear(System.Drawing.Color.Red);
+                var cache = (Dictionary<string, Bitmap>)typeof(Assets).GetField("Cache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                var art = new Bitmap(1920, 1080);
+                using (var g = Graphics.FromImage(art)) g.Clear(Color.Red);
                 cache["bg.jpg"] = art;
                 try
                 {
-                    using (var bg = (System.Drawing.Bitmap)w.Call("RenderBackground"))
+                    using (var bg = (Bitmap)w.Call("RenderBackground"))
                         Assert.True(bg.GetPixel(bg.Width - 10, bg.Height / 2).R > 150);
                 }
                 finally { cache.Remove("bg.jpg"); }
