@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace L2Update {
-    /// <summary>Экран 1 — «Окно лаунчера» макета.</summary>
     internal sealed partial class MainForm : Form {
         // ------------------------------------------------------------------ кнопки — рисунок
         private void DrawButton(Graphics g, Btn b) {
@@ -153,7 +152,7 @@ namespace L2Update {
                     return;
                 }
                 if (!enabled) {
-                    // проверка / недоступен — playBtn.disabled с заливкой прогресса
+                    // проверка / недоступен — тусклая кнопка с заливкой прогресса
                     using (var fill = new SolidBrush(Color.FromArgb(26, 32, 14))) g.FillPath(fill, p);
                     float pr = Progress();
                     if (pr > 0) {
