@@ -64,8 +64,8 @@ namespace L2Update
                 r ^= t[256  + (int)((two >> 16) & 0xFF)];
                 r ^= t[(int)(two >> 24)];
                 c = r;
-                 off += 8; 
-                 len -= 8; 
+                off += 8;
+                len -= 8;
             }
             while (len-- > 0) c = (c >> 8) ^ t[(c ^ b[off++]) & 0xFF];
             _crc = c;
@@ -79,9 +79,9 @@ namespace L2Update
             byte[] buf = new byte[1 << 20];
             // Shared read/write/delete access lets the checksum run while another process still
             // has the file open.
-            using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open,
-                System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete, 1 << 16,
-                System.IO.FileOptions.SequentialScan))
+            using (FileStream fs = new FileStream(path, FileMode.Open,
+                FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16,
+                FileOptions.SequentialScan))
             {
                 int n;
                 while ((n = fs.Read(buf, 0, buf.Length)) > 0)
@@ -108,32 +108,32 @@ namespace L2Update
     {
         public static string Sha256File(string path)
         {
-            using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
-            using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open,
-                System.IO.FileAccess.Read, System.IO.FileShare.Read, 1 << 16, System.IO.FileOptions.SequentialScan))
+            using (SHA256 sha = SHA256.Create())
+            using (FileStream fs = new FileStream(path, FileMode.Open,
+                FileAccess.Read, FileShare.Read, 1 << 16, FileOptions.SequentialScan))
                 return ToHex(sha.ComputeHash(fs));
         }
 
         public static string Sha256(byte[] data)
         {
-            using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+            using (SHA256 sha = SHA256.Create())
                 return ToHex(sha.ComputeHash(data));
         }
 
         public static string ToHex(byte[] b)
         {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder(b.Length * 2);
+            StringBuilder sb = new StringBuilder(b.Length * 2);
             foreach (byte x in b) sb.Append(x.ToString("x2"));
             return sb.ToString();
         }
 
         public static byte[] Gzip(byte[] data)
         {
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+            using (MemoryStream ms = new MemoryStream())
             {
                 // The stream is left open so ms is still readable after the gzip stream is
                 // disposed; disposing is what writes the gzip footer.
-                using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Optimal, true))
+                using (GZipStream gz = new GZipStream(ms, CompressionLevel.Optimal, true))
                     gz.Write(data, 0, data.Length);
                 return ms.ToArray();
             }
@@ -141,9 +141,9 @@ namespace L2Update
 
         public static byte[] Gunzip(byte[] data)
         {
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream(data))
-            using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress))
-            using (System.IO.MemoryStream outp = new System.IO.MemoryStream())
+            using (MemoryStream ms = new MemoryStream(data))
+            using (GZipStream gz = new GZipStream(ms, CompressionMode.Decompress))
+            using (MemoryStream outp = new MemoryStream())
             {
                 gz.CopyTo(outp);
                 return outp.ToArray();
@@ -154,17 +154,17 @@ namespace L2Update
         {
             // Invariant culture keeps numbers in the XML the same on any system locale; bad or
             // missing text throws.
-            return long.Parse(s, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture);
+            return long.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture);
         }
 
-        public static string Inv(long v) { return v.ToString(System.Globalization.CultureInfo.InvariantCulture); }
+        public static string Inv(long v) { return v.ToString(CultureInfo.InvariantCulture); }
 
         // Atomic enough on NTFS; if Replace fails, falls back to delete + move.
         public static void WriteAtomic(string path, byte[] data)
         {
             string tmp = path + ".tmp";
             // Create truncates any leftover .tmp from an earlier run.
-            using (System.IO.FileStream fs = new System.IO.FileStream(tmp, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
+            using (FileStream fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 fs.Write(data, 0, data.Length);
                 // Flush(true) pushes the data to disk before the swap, so a crash leaves either
@@ -172,23 +172,23 @@ namespace L2Update
                 fs.Flush(true);
             }
             // File.Replace needs an existing target, so a first write just renames.
-            if (!System.IO.File.Exists(path)) { System.IO.File.Move(tmp, path); return; }
-            try { System.IO.File.Replace(tmp, path, null, true); }
-            catch (System.IO.IOException)
+            if (!File.Exists(path)) { File.Move(tmp, path); return; }
+            try { File.Replace(tmp, path, null, true); }
+            catch (IOException)
             {
                 // This fallback is not atomic: if the process stops between the delete and the
                 // move, only the .tmp copy remains.
-                System.IO.File.Delete(path);
-                System.IO.File.Move(tmp, path);
+                File.Delete(path);
+                File.Move(tmp, path);
             }
         }
     }
 
     public static class PathSafety
     {
-        static readonly char[] Invalid = System.IO.Path.GetInvalidFileNameChars();
-        static readonly System.Text.RegularExpressions.Regex Reserved = new System.Text.RegularExpressions.Regex(
-            "^(con|prn|aux|nul|com[0-9]|lpt[0-9])(\\..*)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        static readonly char[] Invalid = Path.GetInvalidFileNameChars();
+        static readonly Regex Reserved = new Regex(
+            "^(con|prn|aux|nul|com[0-9]|lpt[0-9])(\\..*)?$", RegexOptions.IgnoreCase);
 
         public static bool IsSafeRelative(string rel)
         {
@@ -217,9 +217,9 @@ namespace L2Update
             if (!IsSafeRelative(rel)) return null;
             // GetFullPath normalises the combined path; the prefix check below is the final
             // containment test.
-            string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, rel.Replace('/', '\\')));
+            string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
             // A trailing separator stops "C:\\Game2" from matching root "C:\\Game".
-            string r = root.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+            string r = root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return full.StartsWith(r, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
     }
@@ -291,10 +291,10 @@ namespace L2Update
 
         public byte[] ToXml()
         {
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+            using (MemoryStream ms = new MemoryStream())
             {
-                System.Xml.XmlWriterSettings s = new System.Xml.XmlWriterSettings { Encoding = new System.Text.UTF8Encoding(false), Indent = true, IndentChars = " " };
-                using (System.Xml.XmlWriter w = System.Xml.XmlWriter.Create(ms, s))
+                XmlWriterSettings s = new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true, IndentChars = " " };
+                using (XmlWriter w = XmlWriter.Create(ms, s))
                 {
                     w.WriteStartElement("Manifest");
                     w.WriteAttributeString("set", Set);
@@ -326,32 +326,32 @@ namespace L2Update
 
         public static Manifest Parse(byte[] xml)
         {
-            System.Xml.XmlDocument doc = new System.Xml.XmlDocument { XmlResolver = null };
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream(xml))
+            XmlDocument doc = new XmlDocument { XmlResolver = null };
+            using (MemoryStream ms = new MemoryStream(xml))
             {
-                using (System.Xml.XmlReader r = System.Xml.XmlReader.Create(ms, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit }))
+                using (XmlReader r = XmlReader.Create(ms, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
                     doc.Load(r);
             }
-            System.Xml.XmlElement root = doc.DocumentElement;
+            XmlElement root = doc.DocumentElement;
             // Any other root element is rejected rather than read as an empty manifest.
-            if (root == null || root.Name != "Manifest") throw new System.IO.InvalidDataException("bad manifest root");
+            if (root == null || root.Name != "Manifest") throw new InvalidDataException("bad manifest root");
             Manifest m = new Manifest { Set = root.GetAttribute("set"), Version = root.GetAttribute("version") };
-            foreach (System.Xml.XmlNode n in root.SelectNodes("F"))
+            foreach (XmlNode n in root.SelectNodes("F"))
             {
-                System.Xml.XmlElement e = (System.Xml.XmlElement)n;
+                XmlElement e = (XmlElement)n;
                 string sha = e.GetAttribute("h");
                 m.Files.Add(new FileEntry
                 {
                     Path = e.GetAttribute("p"),
                     Size = Util.ParseLong(e.GetAttribute("s")),
-                    Crc = uint.Parse(e.GetAttribute("c"), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture),
+                    Crc = uint.Parse(e.GetAttribute("c"), NumberStyles.HexNumber, CultureInfo.InvariantCulture),
                     Packed = Util.ParseLong(e.GetAttribute("z")),
                     MissingOnly = e.GetAttribute("o") == "1",
                     Sha256 = sha.Length == 64 ? sha.ToLowerInvariant() : null,
                     Set = m.Set
                 });
             }
-            foreach (System.Xml.XmlNode n in root.SelectNodes("D")) m.Deletes.Add(((System.Xml.XmlElement)n).GetAttribute("p"));
+            foreach (XmlNode n in root.SelectNodes("D")) m.Deletes.Add(((XmlElement)n).GetAttribute("p"));
             return m;
         }
     }
@@ -386,10 +386,10 @@ namespace L2Update
         public string GameArgs;
         public string StatsUrl;
 
-        public void Write(System.Xml.XmlWriter w)
+        public void Write(XmlWriter w)
         {
             w.WriteStartElement("Launcher");
-            foreach (System.Collections.Generic.KeyValuePair<string, string> kv in Links)
+            foreach (KeyValuePair<string, string> kv in Links)
                 if (!string.IsNullOrEmpty(kv.Value))
                 {
                     w.WriteStartElement("Link");
@@ -423,27 +423,27 @@ namespace L2Update
             w.WriteEndElement();
         }
 
-        public static LauncherSettings Parse(System.Xml.XmlElement e)
+        public static LauncherSettings Parse(XmlElement e)
         {
             LauncherSettings ls = new LauncherSettings();
-            foreach (System.Xml.XmlNode n in e.SelectNodes("Link"))
+            foreach (XmlNode n in e.SelectNodes("Link"))
             {
-                System.Xml.XmlElement el = (System.Xml.XmlElement)n;
+                XmlElement el = (XmlElement)n;
                 ls.Links[el.GetAttribute("key")] = el.GetAttribute("url");
             }
-            System.Xml.XmlElement m = e.SelectSingleNode("Maintenance") as System.Xml.XmlElement;
+            XmlElement m = e.SelectSingleNode("Maintenance") as XmlElement;
             if (m != null)
             {
                 ls.Maintenance = true;
                 ls.MaintenanceText = m.InnerText.Trim();
             }
-            System.Xml.XmlElement g = e.SelectSingleNode("Game") as System.Xml.XmlElement;
+            XmlElement g = e.SelectSingleNode("Game") as XmlElement;
             if (g != null)
             {
                 ls.GameExe = g.GetAttribute("exe");
                 ls.GameArgs = g.GetAttribute("args");
             }
-            System.Xml.XmlElement s = e.SelectSingleNode("Stats") as System.Xml.XmlElement;
+            XmlElement s = e.SelectSingleNode("Stats") as XmlElement;
             if (s != null)
                 ls.StatsUrl = s.GetAttribute("url");
             return ls;
@@ -451,10 +451,10 @@ namespace L2Update
 
         public byte[] ToXml()
         {
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+            using (MemoryStream ms = new MemoryStream())
             {
-                using (System.Xml.XmlWriter w = System.Xml.XmlWriter.Create(ms,
-                    new System.Xml.XmlWriterSettings { Encoding = new System.Text.UTF8Encoding(false), Indent = true }))
+                using (XmlWriter w = XmlWriter.Create(ms,
+                    new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true }))
                     Write(w);
                 return ms.ToArray();
             }
@@ -462,10 +462,10 @@ namespace L2Update
 
         public static LauncherSettings FromXml(byte[] xml)
         {
-            System.Xml.XmlDocument doc = new System.Xml.XmlDocument { XmlResolver = null };
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream(xml))
-                using (System.Xml.XmlReader r = System.Xml.XmlReader.Create(ms,
-                    new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit }))
+            XmlDocument doc = new XmlDocument { XmlResolver = null };
+            using (MemoryStream ms = new MemoryStream(xml))
+                using (XmlReader r = XmlReader.Create(ms,
+                    new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
                     doc.Load(r);
             // A document without a root element gives a null element here, and Parse then throws.
             return Parse(doc.DocumentElement);
@@ -509,10 +509,10 @@ namespace L2Update
 
         public byte[] ToXml()
         {
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+            using (MemoryStream ms = new MemoryStream())
             {
-                System.Xml.XmlWriterSettings s = new System.Xml.XmlWriterSettings { Encoding = new System.Text.UTF8Encoding(false), Indent = true };
-                using (System.Xml.XmlWriter w = System.Xml.XmlWriter.Create(ms, s))
+                XmlWriterSettings s = new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true };
+                using (XmlWriter w = XmlWriter.Create(ms, s))
                 {
                     w.WriteStartElement("UpdateConfig");
                     // A null Generated makes the attribute empty; Parse reads it back as an empty
@@ -559,16 +559,16 @@ namespace L2Update
 
         public static UpdateConfig Parse(byte[] xml)
         {
-            System.Xml.XmlDocument doc = new System.Xml.XmlDocument { XmlResolver = null };
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream(xml))
+            XmlDocument doc = new XmlDocument { XmlResolver = null };
+            using (MemoryStream ms = new MemoryStream(xml))
             {
-                using (System.Xml.XmlReader r = System.Xml.XmlReader.Create(ms, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit }))
+                using (XmlReader r = XmlReader.Create(ms, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
                     doc.Load(r);
             }
-            System.Xml.XmlElement root = doc.DocumentElement;
-            if (root == null || root.Name != "UpdateConfig") throw new System.IO.InvalidDataException("bad config root");
+            XmlElement root = doc.DocumentElement;
+            if (root == null || root.Name != "UpdateConfig") throw new InvalidDataException("bad config root");
             UpdateConfig c = new UpdateConfig { Generated = root.GetAttribute("generated") };
-            System.Xml.XmlElement up = root.SelectSingleNode("Updater") as System.Xml.XmlElement;
+            XmlElement up = root.SelectSingleNode("Updater") as XmlElement;
             if (up != null)
             {
                 c.UpdaterVersion = up.GetAttribute("version");
@@ -579,14 +579,14 @@ namespace L2Update
                 long sz; long.TryParse(up.GetAttribute("size"), NumberStyles.Integer, CultureInfo.InvariantCulture, out sz);
                 c.UpdaterSize = sz;
             }
-            foreach (System.Xml.XmlNode n in root.SelectNodes("Mirror"))
+            foreach (XmlNode n in root.SelectNodes("Mirror"))
             {
                 string u = n.InnerText.Trim();
-                if (u.Length > 0) c.Mirrors.Add(MirrorRef.Make(((System.Xml.XmlElement)n).GetAttribute("name"), u));
+                if (u.Length > 0) c.Mirrors.Add(MirrorRef.Make(((XmlElement)n).GetAttribute("name"), u));
             }
-            foreach (System.Xml.XmlNode n in root.SelectNodes("Set"))
+            foreach (XmlNode n in root.SelectNodes("Set"))
             {
-                System.Xml.XmlElement e = (System.Xml.XmlElement)n;
+                XmlElement e = (XmlElement)n;
                 c.Sets.Add(new SetRef
                 {
                     Name = e.GetAttribute("name"),
@@ -598,7 +598,7 @@ namespace L2Update
                     Description = e.GetAttribute("description")
                 });
             }
-            System.Xml.XmlElement lsEl = root.SelectSingleNode("Launcher") as System.Xml.XmlElement;
+            XmlElement lsEl = root.SelectSingleNode("Launcher") as XmlElement;
             if (lsEl != null) c.Launcher = LauncherSettings.Parse(lsEl);
             return c;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -200,9 +201,9 @@ namespace L2Update
                 // Puts "--updated" first exactly once, keeps the rest of the arguments and passes
                 // them to the new exe. Each one is quoted, so a value with a space stays one
                 // argument; trailing backslashes are doubled so they do not escape the quote.
-                var reargs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(args, a => a != "--updated"));
+                var reargs = args.Where(a => a != "--updated").ToList();
                 reargs.Insert(0, "--updated");
-                Process.Start(new ProcessStartInfo(exe, string.Join(" ", System.Linq.Enumerable.Select(reargs,
+                Process.Start(new ProcessStartInfo(exe, string.Join(" ", reargs.Select(
                     a => "\"" + System.Text.RegularExpressions.Regex.Replace(a, @"(\\+)$", "$1$1") + "\"")))
                 {
                     UseShellExecute = false,
@@ -257,7 +258,7 @@ namespace L2Update
             }
         }
 
-        // Kéo cửa sổ cũ lên thay vì im lặng thoát.
+        // Brings the running window to the front instead of exiting silently.
         static void BringExistingToFront()
         {
             IntPtr h = Native.FindWindow(null, "CyneTro");
@@ -272,7 +273,7 @@ namespace L2Update
             // still be locked.
             string old = exe + ".old";
             if (!File.Exists(old)) return;
-            // Dọn exe cũ do phiên trước để lại.
+            // Removes the old exe that the previous run left behind.
             new Thread(() =>
             {
                 for (int i = 0; i < 40; i++)
@@ -286,7 +287,7 @@ namespace L2Update
 
         static bool Has(string[] args, string name)
         {
-            return System.Linq.Enumerable.Any(args, a => string.Equals(a, name, StringComparison.OrdinalIgnoreCase));
+            return args.Any(a => string.Equals(a, name, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

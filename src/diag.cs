@@ -78,7 +78,7 @@ namespace L2Update
             string clientExe = Path.Combine(root, "system\\l2.exe");
             P("Файл игры", File.Exists(clientExe) ? clientExe + " (" + new FileInfo(clientExe).Length + " байт)" : "НЕ НАЙДЕН: " + clientExe);
             // The screen line is simply omitted when the primary screen cannot be read.
-            try { P("Экран", System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width + "x" + System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height); }
+            try { P("Экран", Screen.PrimaryScreen.Bounds.Width + "x" + Screen.PrimaryScreen.Bounds.Height); }
             catch { }
             P("Состояние апдейтера", state);
 
