@@ -12,7 +12,7 @@ namespace L2Update
 {
     internal static class Install
     {
-        private const string RegKey = @"Software\Torlavel";
+        private const string RegKey = @"Software\" + Brand.ServerName;
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid rfid,
@@ -55,9 +55,9 @@ namespace L2Update
                     if (string.Equals(p, exe, StringComparison.OrdinalIgnoreCase)) continue;
                     if (string.Equals(p, exe + ".old", StringComparison.OrdinalIgnoreCase)) continue;
                     // StartsWith also skips variants such as updater.ini.bak and updater.log.1.
-                    if (n.StartsWith("updater.ini", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (n.StartsWith("updater.log", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (n.Equals(".l2update", StringComparison.OrdinalIgnoreCase)) continue; // состояние обновления, не клиент
+                    if (n.StartsWith(Names.SettingsFile, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (n.StartsWith(Names.LogFile, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (n.Equals(Names.TempDir, StringComparison.OrdinalIgnoreCase)) continue; // состояние обновления, не клиент
                     return false;
                 }
                 return true;
@@ -96,8 +96,8 @@ namespace L2Update
             // Installs into the picked folder as is when it already has a client or is empty.
             if (HasGame(picked, ls) || LooksEmpty(picked, exe)) return picked;
             // A folder that is already named Torlavel is not nested again into Torlavel\Torlavel.
-            if (Path.GetFileName(picked.TrimEnd('\\')).Equals("Torlavel", StringComparison.OrdinalIgnoreCase)) return picked;
-            return Path.Combine(picked, "Torlavel");
+            if (Path.GetFileName(picked.TrimEnd('\\')).Equals(Brand.ServerName, StringComparison.OrdinalIgnoreCase)) return picked;
+            return Path.Combine(picked, Brand.ServerName);
         }
 
         public static void Remember(string root)
@@ -135,8 +135,8 @@ namespace L2Update
             void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
         }
 
-        public static string DesktopShortcut() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Torlavel.lnk"); }
-        public static string StartMenuShortcut() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Torlavel.lnk"); }
+        public static string DesktopShortcut() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Brand.ServerName + ".lnk"); }
+        public static string StartMenuShortcut() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Brand.ServerName + ".lnk"); }
 
         public static void CreateShortcut(string lnk, string target)
         {
@@ -148,7 +148,7 @@ namespace L2Update
                 sl.SetPath(target);
                 sl.SetWorkingDirectory(Path.GetDirectoryName(target));
                 sl.SetIconLocation(target, 0);
-                sl.SetDescription("Torlavel");
+                sl.SetDescription(Brand.ServerName);
                 // The Programs folder might not exist yet, and Save does not create missing parent
                 // folders.
                 Directory.CreateDirectory(Path.GetDirectoryName(lnk));
@@ -197,7 +197,7 @@ namespace L2Update
             }
             foreach (string drv in FixedDrives())
                 foreach (string name in new[] { "", "Games", "Game", "Игры" })
-                    AddClient(found, Path.Combine(Path.Combine(drv, name), "Torlavel"), ls, except);
+                    AddClient(found, Path.Combine(Path.Combine(drv, name), Brand.ServerName), ls, except);
             return found;
         }
 
@@ -260,8 +260,8 @@ namespace L2Update
             // These are only naming hints. AddClient still requires HasGame to be true before a
             // folder is listed.
             if (n.IndexOf("777", StringComparison.Ordinal) >= 0) return true;
-            if (n.Replace(" ", "").IndexOf("Torlavel", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-            try { return File.Exists(Path.Combine(dir, "CyneTro.exe")) || Directory.Exists(Path.Combine(dir, ".l2update")); }
+            if (n.Replace(" ", "").IndexOf(Brand.ServerName, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            try { return File.Exists(Path.Combine(dir, "CyneTro.exe")) || Directory.Exists(Path.Combine(dir, Names.TempDir)); }
             catch { return false; }
         }
 

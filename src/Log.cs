@@ -17,7 +17,7 @@ namespace L2Update
         public static void Init(string root)
         {
             // The log always lives in the given root; until Init runs, Write does nothing.
-            _path = Path.Combine(root, "updater.log");
+            _path = Path.Combine(root, Names.LogFile);
             try
             {
                 var fi = new FileInfo(_path);

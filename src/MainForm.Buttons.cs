@@ -113,7 +113,7 @@ namespace L2Update {
             float mid = r.Y + r.Height / 2f;
             if (b == _server) {
                 DrawGlyph(g, "server", new RectangleF(r.X + 14, mid - 8, 16, 16), icoC, 1.4f);
-                string pre = L.T("Btn_Server") + " "; float x = r.X + ColX;
+                string pre = L.T("Btn_Server") + " "; float x = r.X + 40;
                 using (var brp = new SolidBrush(Brand.Muted)) g.DrawString(pre, _fBtn, brp, x, mid - _fBtn.GetHeight(g) / 2f + 1, StringFormat.GenericTypographic);
                 x += Measure(g, pre, _fBtn) + 4;
                 // Math.Max keeps the text box at least 12 px wide when the prefix is long. The

@@ -200,7 +200,7 @@ namespace L2Update
         {
             if (_ui == UiState.Busy) return;
             string target;
-            using (var dlg = new FolderBrowserDialog { Description = L.F("Inst_Pick", "Torlavel"), ShowNewFolderButton = true })
+            using (var dlg = new FolderBrowserDialog { Description = L.F("Inst_Pick", Brand.ServerName), ShowNewFolderButton = true })
             {
                 string start = _foundClient ?? _root;
                 if (Directory.Exists(start)) dlg.SelectedPath = start;
@@ -250,7 +250,7 @@ namespace L2Update
                     File.Copy(_exe, copy, true);
                 else
                     Log.Write("Game folder already has updater " + have + " — kept");
-                string ini = Path.Combine(target, "updater.ini"), ourIni = Path.Combine(_root, "updater.ini");
+                string ini = Path.Combine(target, Names.SettingsFile), ourIni = Path.Combine(_root, Names.SettingsFile);
                 // The existing ini in the target wins; ours is copied only if none exists, then
                 // just language and the chosen flag are written into it.
                 if (!File.Exists(ini) && File.Exists(ourIni)) File.Copy(ourIni, ini);
@@ -312,7 +312,7 @@ namespace L2Update
             {
                 Install.CreateShortcut(lnk, _exe);
                 Log.Write("Desktop shortcut created: " + lnk);
-                ShowToast(L.F("Toast_Shortcut", "Torlavel"));
+                ShowToast(L.F("Toast_Shortcut", Brand.ServerName));
             }
             catch (Exception ex) { Log.Write("Desktop shortcut failed: " + ex.Message); }
         }

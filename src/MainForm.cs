@@ -176,8 +176,8 @@ namespace L2Update
         private void OpenSettings()
         {
             _popup = null; _modal = false;
-            _optIni = Path.Combine(_root, "system", "Option.ini");
-            _fpsIni = Path.Combine(_root, "system", "SmartGuard.ini");
+            _optIni = Path.Combine(_root, Brand.OptionIni);
+            _fpsIni = Path.Combine(_root, Brand.FpsIni);
             try { ReadGameSettings(); }
             catch (Exception ex)
             {
@@ -332,13 +332,13 @@ namespace L2Update
                 var change = new Btn { Kind = BtnKind.ModalSecondary, Label = () => L.T("Inst_Change"),
                     Click = () => { CloseSettings(); PickGameFolder(); },
                     Enabled = () => _ui != UiState.Busy };
-                change.R = new RectangleF(SetR.Right - 32 - wChange, FolderY, wChange, ColX);
+                change.R = new RectangleF(SetR.Right - 32 - wChange, FolderY, wChange, 40);
                 var open = new Btn { Kind = BtnKind.ModalSecondary, Label = () => L.T("Set_Open"),
                     Click = OpenGameFolder,
-                    R = new RectangleF(change.R.X - 12 - wOpen, FolderY, wOpen, ColX) };
+                    R = new RectangleF(change.R.X - 12 - wOpen, FolderY, wOpen, 40) };
                 // The folder path box fills the space left of the Open button.
                 _setFolderBox = new RectangleF(SetR.X + 32, FolderY,
-                    open.R.X - 12 - (SetR.X + 32), ColX);
+                    open.R.X - 12 - (SetR.X + 32), 40);
 
                 _setBtns.Add(open); _setBtns.Add(change);
                 _setBtns.Add(reset); _setBtns.Add(cancel); _setBtns.Add(save);

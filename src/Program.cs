@@ -31,7 +31,7 @@ namespace L2Update
             string root = Path.GetDirectoryName(exe);
 
             Log.Init(root);
-            Settings settings = Settings.Load(Path.Combine(root, "updater.ini"));
+            Settings settings = Settings.Load(Path.Combine(root, Names.SettingsFile));
             L.Set(settings.Language);
             Log.Verbose = settings.Debug;
             Net.Init();

@@ -32,7 +32,7 @@ namespace L2Update
 
         public static void Init(string root, Settings s)
         {
-            _queuePath = Path.Combine(root, ".l2update", "telemetry.jsonl");
+            _queuePath = Path.Combine(root, Names.TempDir, "telemetry.jsonl");
             // The install id is made once and saved right away, so later runs report the same id.
             if (string.IsNullOrEmpty(s.InstallId)) { s.InstallId = Guid.NewGuid().ToString("N"); s.Save(); }
             _installId = s.InstallId;

@@ -98,7 +98,7 @@ namespace L2Update
             Root = root.TrimEnd('\\');
             _settings = settings;
             _exePath = exePath;
-            _tmp = Path.Combine(Root, ".l2update");
+            _tmp = Path.Combine(Root, Names.TempDir);
             _dl = Path.Combine(_tmp, "dl");
         }
 
@@ -113,14 +113,14 @@ namespace L2Update
                 string p = PathSafety.Resolve(root, ls.GameExe.Replace('\\', '/'));
                 if (p != null) return p;
             }
-            return Path.Combine(root, "system\\l2.exe");
+            return Path.Combine(root, Brand.GameExe);
         }
 
         public static UpdateConfig CachedConfig(string root)
         {
             try
             {
-                string p = Path.Combine(root, ".l2update", "config-cache.xml");
+                string p = Path.Combine(root, Names.TempDir, "config-cache.xml");
                 // A missing or unreadable cache gives null rather than an error.
                 return File.Exists(p) ? UpdateConfig.Parse(File.ReadAllBytes(p)) : null;
             }
@@ -360,7 +360,7 @@ namespace L2Update
             // A negative FpsLimit means the setting is left alone.
             if (_settings.FpsLimit < 0)
                 return;
-            try { SetManagedIni(map, "system\\SmartGuard.ini".Replace('\\', '/'), "Plugins.MultiWin", "MaxFps", _settings.FpsLimit.ToString(CultureInfo.InvariantCulture)); }
+            try { SetManagedIni(map, Brand.FpsIni.Replace('\\', '/'), "Plugins.MultiWin", "MaxFps", _settings.FpsLimit.ToString(CultureInfo.InvariantCulture)); }
             catch (Exception ex) { Log.Write("FPS limit not applied: " + ex.Message); }
         }
 
@@ -481,7 +481,7 @@ namespace L2Update
                 // The probes run on their own threads so that a slow mirror cannot hold a pool
                 // thread. Each probe reads up to 1 MiB with a 6 s limit and writes its speed into
                 // its slot; a negative speed is logged as a failure.
-                tasks[k] = Task.Factory.StartNew(() => speeds[k] = Net.Probe(mirrors[k] + "probe.bin?t=" + DateTime.UtcNow.Ticks, 1 << 20, 6000, probeCts.Token),
+                tasks[k] = Task.Factory.StartNew(() => speeds[k] = Net.Probe(mirrors[k] + Names.ProbeFile + "?t=" + DateTime.UtcNow.Ticks, 1 << 20, 6000, probeCts.Token),
                     CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
             var start = Stopwatch.StartNew();
@@ -1028,8 +1028,8 @@ namespace L2Update
             if (!string.Equals(dir, Root, StringComparison.OrdinalIgnoreCase)) return false;
             return string.Equals(full, _exePath, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(full, _exePath + ".old", StringComparison.OrdinalIgnoreCase)
-                || name.Equals("updater.ini", StringComparison.OrdinalIgnoreCase)
-                || name.StartsWith("updater.log", StringComparison.OrdinalIgnoreCase);
+                || name.Equals(Names.SettingsFile, StringComparison.OrdinalIgnoreCase)
+                || name.StartsWith(Names.LogFile, StringComparison.OrdinalIgnoreCase);
         }
 
         bool FolderLooksEmpty()

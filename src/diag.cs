@@ -56,7 +56,7 @@ namespace L2Update
             // Один вид строки на всех полях вместо повторения r.Append(...).
             Action<string,object> P = delegate(string k, object v) { r.Append(k).Append(": ").Append(v).Append("\r\n"); };
 
-            P("Сервер", "Torlavel");
+            P("Сервер", Brand.ServerName);
             P("Версия апдейтера", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
             P("Время (локальное)", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture));
             P("Время (UTC)", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
@@ -75,7 +75,7 @@ namespace L2Update
                 P("Диск", di.Name + " " + di.DriveFormat + ", свободно " + L.Bytes(di.AvailableFreeSpace) + " из " + L.Bytes(di.TotalSize));
             }
             catch (Exception e) { P("Диск", e.Message); }
-            string clientExe = Path.Combine(root, "system\\l2.exe");
+            string clientExe = Path.Combine(root, Brand.GameExe);
             P("Файл игры", File.Exists(clientExe) ? clientExe + " (" + new FileInfo(clientExe).Length + " байт)" : "НЕ НАЙДЕН: " + clientExe);
             // The screen line is simply omitted when the primary screen cannot be read.
             try { P("Экран", Screen.PrimaryScreen.Bounds.Width + "x" + Screen.PrimaryScreen.Bounds.Height); }
@@ -86,7 +86,7 @@ namespace L2Update
             // Рабочий стол недоступен — в папку игры.
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             if (string.IsNullOrEmpty(desktop) || !Directory.Exists(desktop)) desktop = root;
-            string zip = Path.Combine(desktop, "Torlavel_report_" + DateTime.Now.ToString("yyyyMMdd_HHmm", System.Globalization.CultureInfo.InvariantCulture) + ".zip");
+            string zip = Path.Combine(desktop, Brand.ServerName + "_report_" + DateTime.Now.ToString("yyyyMMdd_HHmm", System.Globalization.CultureInfo.InvariantCulture) + ".zip");
             // Повторный отчёт в ту же минуту получает то же имя: затираем старый файл,
             // более новый отчёт всё равно полнее старого.
             if (File.Exists(zip)) File.Delete(zip);
@@ -97,7 +97,7 @@ namespace L2Update
                 using (StreamWriter w = new StreamWriter(z.CreateEntry("report.txt").Open(), new UTF8Encoding(true))) w.Write(r.ToString());
                 // updater.log.1 is included alongside the current log so that the previous run is
                 // kept too; any file that is absent is skipped.
-                foreach (string f in new[] { "updater.log", "updater.log.1", "updater.ini" })
+                foreach (string f in new[] { Names.LogFile, Names.LogFile + ".1", Names.SettingsFile })
                 {
                     string p = Path.Combine(root, f);
                     if (!File.Exists(p)) continue;
