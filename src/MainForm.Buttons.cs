@@ -18,7 +18,6 @@ namespace L2Update {
                     // The icon and text are centred in a 0–46 band measured from the top of the
                     // form, not in r. The hover line at y 44 relies on the same band.
                     if (ico != null) { g.DrawImage(ico, x, (46 - ico.Height) / 2f, ico.Width, ico.Height); x += ico.Width + 8; }
-                    Measure(g, label, _fNav);
                     using (var br = new SolidBrush(hot ? Brand.Cyan : Color.FromArgb(230, Brand.Text))) g.DrawString(label, _fNav, br, x, (46 - _fNav.GetHeight(g)) / 2f + 1f, StringFormat.GenericTypographic);
                     if (hot) NeonLine(g, r.X + 8, 44, r.Right - 8, Brand.Cyan);
                     break;
@@ -68,7 +67,7 @@ namespace L2Update {
                     break;
                 }
                 case BtnKind.Folder: {
-                    float w = _fSmall.GetHeight(g), y = r.Y + (r.Height - w) / 2f + 0.5f;
+                    float h = _fSmall.GetHeight(g), y = r.Y + (r.Height - h) / 2f + 0.5f;
                     DrawGlyph(g, "folder", new RectangleF(r.X + 1, r.Y + (r.Height - 14) / 2f, 16, 14), Color.FromArgb(hot ? 255 : 200, Brand.Cyan), 1.3f);
                     string pre = L.T("Main_Folder"); float x = r.X + 26;
                     using (var brp = new SolidBrush(Brand.Muted)) g.DrawString(pre, _fSmall, brp, x, y, StringFormat.GenericTypographic);

@@ -98,14 +98,14 @@ namespace L2Update
             float innerW = Card.Right - 20 - secH;
             float iconSz = 13, iconGap = 6;
             var widths = new float[4];
-            var vws = new float[4];
+            var valueWidths = new float[4];
             float sum = 0;
             for (int k = 0; k < 4; k++)
             {
                 // The extra 4 px is the gap between a label and its value.
                 widths[k] = Measure(g, labels[k] + ":", _fTiny) + 4;
-                vws[k] = Measure(g, values[k], _fValue);
-                sum += iconSz + iconGap + widths[k] + vws[k];
+                valueWidths[k] = Measure(g, values[k], _fValue);
+                sum += iconSz + iconGap + widths[k] + valueWidths[k];
             }
             var showLabel = new[] { true, true, true, true };
             // When the three gaps between groups would be under 12 px, the first label is dropped
@@ -137,7 +137,7 @@ namespace L2Update
                 }
                 using (var val = new SolidBrush(empty ? Brand.Muted : Brand.Text))
                     g.DrawString(values[k], _fValue, val, x, rowY + 1.5f, StringFormat.GenericTypographic);
-                x += vws[k] + space;
+                x += valueWidths[k] + space;
             }
         }
 
@@ -159,10 +159,10 @@ namespace L2Update
         {
             float x0 = ReelsX();
             float y0 = Card.Y + 18;
-            float W = 150;
+            float reelsW = 150;
 
             // Корпус автомата: скруглённая рама + верхний блик — вместо голых окошек в карточке.
-            var box = new RectangleF(x0 - 8, y0 - 8, W + 16, ReelH + 16);
+            var box = new RectangleF(x0 - 8, y0 - 8, reelsW + 16, ReelH + 16);
             using (var gp = RoundRect(box, 6f))
             using (var back = new LinearGradientBrush(new RectangleF(box.X, box.Y - 1, box.Width, box.Height + 2),
                        Color.FromArgb(58, 64, 74), Color.FromArgb(14, 16, 20), 90f))
@@ -177,7 +177,7 @@ namespace L2Update
             for (int i = 0; i < 3; i++)
             {
                 // Reels are 46 px wide on a 52 px pitch, so three of them plus gaps fill the 150
-                // px width W.
+                // px width reelsW.
                 var r = new RectangleF(x0 + i * 52, y0, 46, ReelH);
                 var state = g.Save();
                 // The clip is intersected with the current one and undone by Restore, so digits
@@ -257,11 +257,11 @@ namespace L2Update
                 ? (int)(150 + 105 * Math.Abs(Math.Sin(elapsed * 6))) : 200) : 60;
             float lineY = y0 + ReelH / 2;
             if (winNow)
-                using (var glow = new Pen(Color.FromArgb(lineA / 4, Brand.Red), 6)) g.DrawLine(glow, x0 - 4, lineY, x0 + W + 4, lineY);
+                using (var glow = new Pen(Color.FromArgb(lineA / 4, Brand.Red), 6)) g.DrawLine(glow, x0 - 4, lineY, x0 + reelsW + 4, lineY);
             using (var line = new Pen(Color.FromArgb(lineA, Brand.Red), 1.4f))
-                g.DrawLine(line, x0 - 4, lineY, x0 + W + 4, lineY);
+                g.DrawLine(line, x0 - 4, lineY, x0 + reelsW + 4, lineY);
 
-            DrawLever(g, x0 + W + 8, y0, ReelH);
+            DrawLever(g, x0 + reelsW + 8, y0, ReelH);
         }
 
         void DrawLever(Graphics g, float x, float y0, float h)
@@ -282,12 +282,12 @@ namespace L2Update
             var end = new PointF(pivot.X + (float)Math.Cos(ang) * rod * 0.28f, pivot.Y + (float)Math.Sin(ang) * rod);
             using (var dark = new Pen(Color.FromArgb(40, 40, 46), 5f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                 g.DrawLine(dark, pivot, end);
-            using (var stat = new Pen(Color.FromArgb(190, 196, 206), 2.8f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
-                g.DrawLine(stat, pivot, end);
+            using (var shine = new Pen(Color.FromArgb(190, 196, 206), 2.8f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                g.DrawLine(shine, pivot, end);
 
             var knob = new RectangleF(end.X - 8, end.Y - 8, 16, 16);
-            using (var raw = new SolidBrush(Color.FromArgb(50, Brand.Red)))
-                g.FillEllipse(raw, knob.X - 3, knob.Y - 3, knob.Width + 6, knob.Height + 6);
+            using (var halo = new SolidBrush(Color.FromArgb(50, Brand.Red)))
+                g.FillEllipse(halo, knob.X - 3, knob.Y - 3, knob.Width + 6, knob.Height + 6);
             using (var path = new GraphicsPath())
             {
                 path.AddEllipse(knob);

@@ -163,7 +163,7 @@ namespace L2Update
         {
             if (MessageBox.Show(this, L.T("Ask_Reset"), Text,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            StartUpdate(false, false, /*forceValidate*/ true);
+            StartUpdate(false, false, /*resetSettings*/ true);
         }
 
         private void OnSelfUpdate()
@@ -258,9 +258,8 @@ namespace L2Update
         // Геометрия переключателей по строкам: 0 режим · 1 разрешение · 2 FPS
         private static RectangleF StepR(int row)
         {
-            var c = SetR;
             // Rows are 44 px apart. For example, row 2 starts at SetR.Y + 200.
-            float rx = c.X + 32 + 112, ry = SetR.Y + 112 + row * 44, rw = 188f;
+            float rx = SetR.X + 32 + 112, ry = SetR.Y + 112 + row * 44, rw = 188f;
             return new RectangleF(rx, ry, rw, 34f);
         }
         private static float StatsY { get { return SetR.Y + 318; } }

@@ -286,11 +286,10 @@ namespace L2Update
             try
             {
                 if (Log.FilePath == null || !File.Exists(Log.FilePath)) return "";
-                FileStream fs; StreamReader sr;
                 // FileShare.ReadWrite and Delete let the log be read while Log.Write appends to it
                 // or Init rotates it.
-                using (fs = new FileStream(Log.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (sr = new StreamReader(fs, Encoding.UTF8))
+                using (var fs = new FileStream(Log.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var sr = new StreamReader(fs, Encoding.UTF8))
                 {
                     string[] all = sr.ReadToEnd().Split('\n');
                     string tail = string.Join("\n", all.Skip(Math.Max(0, all.Length - lines))).Trim();

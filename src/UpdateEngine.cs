@@ -546,7 +546,7 @@ namespace L2Update
                 {
                     try
                     {
-                        Net.Download(m + Urls.Escape(cfg.UpdaterUrl) + "?v=" + cfg.UpdaterSha256.Substring(0, 12), gz, cfg.UpdaterSize, ct, cur2 => BytesDone = cur2);
+                        Net.Download(m + Urls.Escape(cfg.UpdaterUrl) + "?v=" + cfg.UpdaterSha256.Substring(0, 12), gz, cfg.UpdaterSize, ct, done => BytesDone = done);
                         using (var gzFile = File.OpenRead(gz))
                         using (var gzipStream = new GZipStream(gzFile, CompressionMode.Decompress))
                         using (var outFile = File.Create(newExe)) gzipStream.CopyTo(outFile);
@@ -1109,9 +1109,8 @@ namespace L2Update
                 // Resumable .part files are kept for 7 days. Leftover .new files are always
                 // removed.
                 foreach (var f in Directory.GetFiles(_dl))
-                    if (!f.EndsWith(".new") && File.GetLastWriteTimeUtc(f) >= DateTime.UtcNow.AddDays(-7))
-                        continue;
-                    else TryDelete(f);
+                    if (f.EndsWith(".new") || File.GetLastWriteTimeUtc(f) < DateTime.UtcNow.AddDays(-7))
+                        TryDelete(f);
             }
             catch { }
         }
