@@ -92,10 +92,10 @@ namespace L2Update
             var values = new[] { v1, v2, v3, v4 };
 
             float rowY = 360;
-            float secH = 60;
-            // innerW is the space left for the four groups after the left inset secH and a 20 px
+            float inset = 60;
+            // innerW is the space left for the four groups after the left inset and a 20 px
             // right margin.
-            float innerW = Card.Right - 20 - secH;
+            float innerW = Card.Right - 20 - inset;
             float iconSz = 13, iconGap = 6;
             var widths = new float[4];
             var valueWidths = new float[4];
@@ -117,7 +117,7 @@ namespace L2Update
             // overflow.
             float space = Math.Max(10, (innerW - sum) / 3);
 
-            float x = secH;
+            float x = inset;
             for (int k = 0; k < 4; k++)
             {
                 // Empty is detected by the dash placeholder itself, so any real value must never
